@@ -10,8 +10,7 @@ namespace RegisterPlugin
         {
             string sdkurl   = "https://" + args[0] + "/sdk";
             string client_id    = "QLogin" ;
-            ExtendedAppUtil cb = null;
-            cb = AppUtil.ExtendedAppUtil.initialize(client_id, new String[] { "--url", sdkurl, "--username", args[1], "--password", args[2] });
+            ExtendedAppUtil cb = ExtendedAppUtil.initialize(client_id, new String[] { "--url", sdkurl, "--username", args[1], "--password", args[2] });
             try
             {
                 cb.connectWithoutException();
