@@ -14,7 +14,7 @@ namespace RegisterPlugin
             try
             {
                 cb.connectWithoutException();
-                if (cb.getServiceConnectionV25().ServiceContent.about.osType.Equals("linux-x64") == true)
+                if (cb.getServiceConnectionV25().ServiceContent.about.osType.Equals("linux-x64"))
                 {
                     System.Console.WriteLine("This is VCSA");
                 }
@@ -44,7 +44,7 @@ namespace RegisterPlugin
                 string vCenterMaxVersion    = args[7];
                 bool isVCSA                 = cb.getServiceConnectionV25().ServiceContent.about.osType.Equals("linux-x64");
                 
-                if(isVCSA == true || IsSupported(cb.getServiceConnectionV25().ServiceContent.about.apiVersion, vCenterMinVersion, vCenterMaxVersion) == false){
+                if(isVCSA || !IsSupported(cb.getServiceConnectionV25().ServiceContent.about.apiVersion, vCenterMinVersion, vCenterMaxVersion)){
                     return;
                 }
                 Description desc = new Description();
